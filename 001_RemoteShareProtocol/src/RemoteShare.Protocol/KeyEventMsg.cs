@@ -1,0 +1,3 @@
+namespace RemoteShare.Protocol;
+
+public record KeyEventMsg(int VirtualKey, bool Down);
