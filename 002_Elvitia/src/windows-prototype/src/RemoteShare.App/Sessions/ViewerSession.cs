@@ -31,11 +31,11 @@ public sealed class ViewerSession : IAsyncDisposable
     {
         _hostId = hostId.Replace(" ", "").Trim();
         _password = password;
+        _files = new RemoteShare.App.Net.FileTransferService(_conn);
     }
 
     public async Task ConnectAsync(string relayUrl, CancellationToken ct)
     {
-        _files = new RemoteShare.App.Net.FileTransferService(_conn);
         _conn.MessageReceived += OnMessageAsync;
         _conn.Closed += ex =>
         {
@@ -98,7 +98,7 @@ public sealed class ViewerSession : IAsyncDisposable
                     ScreenSize?.Invoke(si.Width, si.Height);
                 }
                 break;
-            case MessageType.TileData:
+            case MessageType.ScreenTile:
                 if (Ready)
                 {
                     var (x, y, w, h, jpeg) = BinaryCodec.DecodeTile(payload);
@@ -111,7 +111,7 @@ public sealed class ViewerSession : IAsyncDisposable
             case MessageType.ClipboardText:
                 if (Ready) _clipboard?.OnRemoteText(Frame.DecodeJson<ClipboardTextMsg>(payload).Text);
                 break;
-            case MessageType.Disconnect:
+            case MessageType.PeerLeft:
                 Status?.Invoke("Host ended the session.");
                 Disconnected?.Invoke();
                 break;
