@@ -67,7 +67,7 @@ public sealed class StandInHost
                 break;
             case MessageType.KeyExchange:
                 if (_crypto is null) break;
-                _crypto.Establish(Frame.DecodeJson<KeyExchangeMsg>(payload).PublicKeyBase64);
+                _crypto.Establish(Frame.DecodeJson<KeyExchangeMsg>(payload).PublicKeyBase64, _password);
                 _conn.Crypto = _crypto;
                 await _conn.SendDataJsonAsync(MessageType.MonitorList, new MonitorListMsg(Monitors, _monitor), ct);
                 await SendScreenAsync(ct);

@@ -45,12 +45,12 @@ public class PasswordCryptoTests
 
 public class SessionCryptoTests
 {
-    private static (SessionCrypto, SessionCrypto) Pair()
+    private static (SessionCrypto, SessionCrypto) Pair(string passwordA = "pw", string passwordB = "pw")
     {
         var a = new SessionCrypto();
         var b = new SessionCrypto();
-        a.Establish(b.PublicKeyBase64);
-        b.Establish(a.PublicKeyBase64);
+        a.Establish(b.PublicKeyBase64, passwordA);
+        b.Establish(a.PublicKeyBase64, passwordB);
         return (a, b);
     }
 
@@ -68,6 +68,13 @@ public class SessionCryptoTests
         var packet = a.Encrypt("hello"u8);
         packet[^1] ^= 1;
         Assert.ThrowsAny<CryptographicException>(() => b.Decrypt(packet));
+    }
+
+    [Fact]
+    public void PeersWithDifferentPasswordsCannotReadEachOther()
+    {
+        var (a, b) = Pair("right", "wrong");
+        Assert.ThrowsAny<CryptographicException>(() => b.Decrypt(a.Encrypt("hello"u8)));
     }
 
     [Fact]

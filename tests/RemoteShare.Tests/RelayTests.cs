@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Threading.Channels;
 using RemoteShare.App.Net;
 using RemoteShare.Protocol;
@@ -82,8 +83,8 @@ public class RelayConnectionTests
         using (host) using (viewer)
         {
             var (hostCrypto, viewerCrypto) = (new SessionCrypto(), new SessionCrypto());
-            hostCrypto.Establish(viewerCrypto.PublicKeyBase64);
-            viewerCrypto.Establish(hostCrypto.PublicKeyBase64);
+            hostCrypto.Establish(viewerCrypto.PublicKeyBase64, "pw");
+            viewerCrypto.Establish(hostCrypto.PublicKeyBase64, "pw");
             (host.Conn.Crypto, viewer.Conn.Crypto) = (hostCrypto, viewerCrypto);
 
             await viewer.Conn.SendDataJsonAsync(MessageType.MouseMove, new MouseMoveMsg(0.25, 0.75), default);
@@ -163,6 +164,26 @@ public class FileTransferServiceTests : IDisposable
             await viewer.Files.SendFileAsync(source, default);
 
             Assert.Equal("Declined by user", await failed);
+        }
+    }
+
+    [Fact]
+    public async Task ConnectionLostWhileStreamingReachesTheSenderAsFailed()
+    {
+        var (host, viewer) = await Peer.PairAsync();
+        using (host)
+        {
+            var source = Path.Combine(_dir, "source.txt");
+            File.WriteAllText(source, "never sent");
+            var offered = When<string>(t => host.Files.Events.IncomingOffer += (id, _, _) => t.TrySetResult(id));
+            var failed = When<string>(t => viewer.Files.Events.Failed += (_, reason) => t.TrySetResult(reason));
+
+            await viewer.Files.SendFileAsync(source, default);
+            var accept = JsonSerializer.SerializeToUtf8Bytes(new FileAcceptMsg(await offered));
+            viewer.Dispose();
+            await viewer.Files.HandleAsync(MessageType.FileAccept, accept, default);
+
+            Assert.NotEmpty(await failed);
         }
     }
 

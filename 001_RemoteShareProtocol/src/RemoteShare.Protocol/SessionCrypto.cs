@@ -1,9 +1,10 @@
 using System.Security.Cryptography;
+using System.Text;
 
 namespace RemoteShare.Protocol;
 
 /// <summary>
-/// ECDH (P-256) key agreement + AES-GCM for the post-auth frame stream.
+/// ECDH (P-256) key agreement bound to the session password + AES-GCM for the post-auth frame stream.
 /// </summary>
 public sealed class SessionCrypto : IDisposable
 {
@@ -21,11 +22,19 @@ public sealed class SessionCrypto : IDisposable
 
     public bool Ready => _aes is not null;
 
-    public void Establish(string peerPublicKeyBase64)
+    /// <summary>
+    /// Derives the key from the agreement and the session password (stretched, salted with both public
+    /// keys), so that a relay that swaps in its own public key, not knowing the password, cannot derive it.
+    /// </summary>
+    public void Establish(string peerPublicKeyBase64, string password)
     {
         using var peer = ECDiffieHellman.Create();
         peer.ImportSubjectPublicKeyInfo(Convert.FromBase64String(peerPublicKeyBase64), out _);
-        byte[] key = _ecdh.DeriveKeyFromHash(peer.PublicKey, HashAlgorithmName.SHA256);
+        string[] keys = [PublicKeyBase64, peerPublicKeyBase64];
+        Array.Sort(keys, StringComparer.Ordinal);
+        byte[] secret = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(password), Encoding.ASCII.GetBytes(keys[0] + keys[1]),
+            PasswordCrypto.DefaultIterations, HashAlgorithmName.SHA256, 32);
+        byte[] key = _ecdh.DeriveKeyFromHmac(peer.PublicKey, HashAlgorithmName.SHA256, secret);
         _aes = new AesGcm(key, TagSize);
     }
 

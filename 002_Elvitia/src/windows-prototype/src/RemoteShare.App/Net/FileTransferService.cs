@@ -72,8 +72,8 @@ public sealed class FileTransferService
         }
         catch (Exception ex)
         {
+            Events.RaiseFailed(transferId, ex.Message);   // first: this send fails too when the link is lost
             await _conn.SendDataJsonAsync(MessageType.FileError, new FileErrorMsg(transferId, ex.Message), ct);
-            Events.RaiseFailed(transferId, ex.Message);
         }
     }
 

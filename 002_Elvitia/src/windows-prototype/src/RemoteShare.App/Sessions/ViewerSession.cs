@@ -76,11 +76,15 @@ public sealed class ViewerSession : IAsyncDisposable
                 if (!Authenticated) break;
                 var kx = Frame.DecodeJson<KeyExchangeMsg>(payload);
                 _crypto = new SessionCrypto();
-                _crypto.Establish(kx.PublicKeyBase64);
+                _crypto.Establish(kx.PublicKeyBase64, _password);
                 _conn.Crypto = _crypto;
                 await _conn.SendJsonAsync(MessageType.KeyExchange, new KeyExchangeMsg(_crypto.PublicKeyBase64), ct);
-                _clipboard = new ClipboardSync(t => _conn.SendDataJsonAsync(MessageType.ClipboardText, new ClipboardTextMsg(t), default));
-                Application.Current?.Dispatcher.Invoke(() => _clipboard.Start());
+                // Built on the UI thread: its DispatcherTimer ticks on the dispatcher of the thread that creates it.
+                Application.Current?.Dispatcher.Invoke(() =>
+                {
+                    _clipboard = new ClipboardSync(t => _conn.SendDataJsonAsync(MessageType.ClipboardText, new ClipboardTextMsg(t), default));
+                    _clipboard.Start();
+                });
                 Status?.Invoke("Receiving screen…");
                 break;
 
