@@ -48,8 +48,8 @@ public sealed class FileTransferService
     {
         var info = new FileInfo(path);
         var transferId = Guid.NewGuid().ToString("N");
+        _pendingOutgoing[transferId] = path; // stream once peer accepts (which can come back before the send returns)
         await _conn.SendDataJsonAsync(MessageType.FileOffer, new FileOfferMsg(transferId, info.Name, info.Length), ct);
-        _pendingOutgoing[transferId] = path; // stream once peer accepts
     }
 
     private async Task StreamFileAsync(string transferId, string path, CancellationToken ct)
