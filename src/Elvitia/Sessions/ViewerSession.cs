@@ -7,8 +7,8 @@ namespace RemoteShare.App.Sessions;
 /// <summary>Drives a viewer-side connection: connect → authenticate → stream screen → send input.</summary>
 public sealed class ViewerSession : IAsyncDisposable
 {
-    private RemoteShare.App.Net.FileTransferService? _files;
-    public RemoteShare.App.Net.FileTransferService? Files => _files;
+    private readonly FileTransferService _files;
+    public FileTransferService Files => _files;
     private readonly RelayConnection _conn = new();
     private readonly string _hostId;
     private readonly string _password;
@@ -31,7 +31,7 @@ public sealed class ViewerSession : IAsyncDisposable
     {
         _hostId = hostId.Replace(" ", "").Trim();
         _password = password;
-        _files = new RemoteShare.App.Net.FileTransferService(_conn);
+        _files = new FileTransferService(_conn);
     }
 
     public async Task ConnectAsync(string relayUrl, CancellationToken ct)
@@ -125,7 +125,7 @@ public sealed class ViewerSession : IAsyncDisposable
             case MessageType.FileChunk:
             case MessageType.FileComplete:
             case MessageType.FileError:
-                if (Ready) await _files!.HandleAsync(type, payload, ct);
+                if (Ready) await _files.HandleAsync(type, payload, ct);
                 break;
         }
     }

@@ -1,5 +1,4 @@
 using System.Windows;
-using System.Collections.Concurrent;
 using RemoteShare.App.Sessions;
 using RemoteShare.Protocol;
 
@@ -19,7 +18,7 @@ public partial class RemoteViewWindow : Window
 
     private int _quality = 1; // 0 fast, 1 balanced, 2 high
     private int _currentMonitor;
-    private RemoteShare.Protocol.MonitorInfo[] _monitors = Array.Empty<RemoteShare.Protocol.MonitorInfo>();
+    private MonitorInfo[] _monitors = Array.Empty<MonitorInfo>();
     private bool _userClosing;
     private bool _isFullscreen;
     private WindowState _prevState;
@@ -104,7 +103,7 @@ public partial class RemoteViewWindow : Window
         LiveDot.Fill = Brush("SuccessBrush");
     });
 
-    private void OnMonitors(RemoteShare.Protocol.MonitorInfo[] monitors, int current) => Dispatcher.Invoke(() =>
+    private void OnMonitors(MonitorInfo[] monitors, int current) => Dispatcher.Invoke(() =>
     {
         _monitors = monitors; _currentMonitor = current;
         MonitorBtn.Visibility = monitors.Length > 1 ? Visibility.Visible : Visibility.Collapsed;
@@ -290,7 +289,7 @@ public partial class RemoteViewWindow : Window
         if (_session?.Files is null || !_session.Authenticated) return;
         var dlg = new Microsoft.Win32.OpenFileDialog { Title = "اختر ملفًا للإرسال" };
         if (dlg.ShowDialog(this) != true) return;
-        try { await _session.Files!.SendFileAsync(dlg.FileName, CancellationToken.None); }
+        try { await _session.Files.SendFileAsync(dlg.FileName, CancellationToken.None); }
         catch (Exception ex) { StatusText.Text = "فشل الإرسال: " + ex.Message; }
     }
 
